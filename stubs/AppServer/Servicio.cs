@@ -150,17 +150,17 @@ namespace AppServer
             return columnas;
         }
 
-        string Columna(string tabla, string columna)
+        static string Columna(string[] columnas, string columna)
         {
-            if (!Columnas(tabla).Contains(columna))
+            if (!columnas.Contains(columna))
                 throw new FaultException("Columna no encontrada: " + columna);
             return "\"" + columna + "\"";
         }
 
         string Seleccionar(string tabla, string[] campos, object[] valores)
         {
-            string[] condiciones = campos.Select((c, i) => Columna(tabla, c) + " = @p" + (i + 1)).ToArray();
-            string[] columnas;
+            string[] columnas = Columnas(tabla);
+            string[] condiciones = campos.Select((c, i) => Columna(columnas, c) + " = @p" + (i + 1)).ToArray();
             int afectadas;
             List<object[]> filas = Leer("SELECT * FROM " + tabla + " WHERE " + string.Join(" AND ", condiciones), valores, 0, out columnas, out afectadas);
             return Paquete(columnas, filas);
@@ -175,7 +175,8 @@ namespace AppServer
             VerificarSesion();
             string tabla = Tabla(ProviderName);
             string[][] paquete = LeerPaquete(Delta);
-            string[] campos = paquete[0].Select(c => Columna(tabla, c)).ToArray();
+            string[] columnas = Columnas(tabla);
+            string[] campos = paquete[0].Select(c => Columna(columnas, c)).ToArray();
             string sentencia = "INSERT INTO " + tabla + " (" + string.Join(", ", campos) + ") VALUES (" + string.Join(", ", campos.Select((c, i) => "@p" + (i + 1))) + ")";
             List<string> errores = new List<string>();
             for (int i = 1; i < paquete.Length; i++)
