@@ -77,12 +77,17 @@ namespace KNmHISACBD
             }
         }
         /// <summary>
-        /// Each call replaces the channel in com with a new one built from these two values.
+        /// Each call aborts the channel in com, if any, and replaces it with a new one built from
+        /// these two values.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;            
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = new KactusDiscovery.ServiceWrapper<IKNmHISACWCF>(valueA, valueB).Channel;
         }
         private void OnChannelFaulted(object sender, EventArgs e)
@@ -112,8 +117,9 @@ namespace KNmHISACBD
 
         /// <summary>
         /// Data-provider update. A null result becomes DBNull.Value so the COM caller gets an empty
-        /// variant instead of nothing. On a dropped link or a timeout it reconnects, logs in again
-        /// and repeats the update once.
+        /// variant instead of nothing. On a dropped link it reconnects, logs in again and repeats
+        /// the update once. A timeout is not retried, since the server may already have applied the
+        /// update: it is reported as a COM error with the inactivity message.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -148,16 +154,7 @@ namespace KNmHISACBD
             }
             catch (TimeoutException ex)
             {
-                InicializaServer();
-                object Data = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);                                
-                if (Data == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return Data;
-                }
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {

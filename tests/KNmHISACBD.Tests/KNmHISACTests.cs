@@ -276,15 +276,17 @@ namespace KNmHISACBD.Tests
         }
 
         [Fact]
-        public void EnlaceCaido_AS_ExecuteYEjecutarSPSNoReintentan()
+        public void EnlaceCaido_AS_ExecuteEjecutarSPSYAS_ApplyUpdatesNoReintentan()
         {
             object pDataOut;
             string pStError;
+            int errores;
             object parametros = "01";
             Action<KNmHISAC>[] llamadas =
             {
                 hisac => hisac.AS_Execute("EMPLEADOS", "UPDATE EMPLEADOS SET nombre = nombre WHERE empresa = @p1", ref parametros, ref g_owner),
                 hisac => hisac.EjecutarSPS(new object[] { "EMPLEADOS_EMPRESA", 1 }, out pDataOut, out pStError),
+                hisac => hisac.AS_ApplyUpdates("EMPLEADOS", "codigo\tnombre\tempresa\n9\tEva Ríos\t04", -1, out errores, ref g_owner),
             };
             foreach (Action<KNmHISAC> llamada in llamadas)
             {
