@@ -459,8 +459,7 @@ namespace KNmHISACBD
         {
             try
             {
-                DateTime dataOUT = com.BuscarFechaServidor();                
-                return dataOUT;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException ex)
             {
@@ -541,9 +540,7 @@ namespace KNmHISACBD
         {
             try
             {
-                object[] dataIN = (object[])pDataIN;                
-                int ii = com.GenerarRMT((object[])dataIN);
-                return ii;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -567,8 +564,7 @@ namespace KNmHISACBD
         {
             try
             {
-                object[] dataIN = (object[])pDataIN;
-                com.AsignaEmpresa((object[])dataIN);
+                com.AsignaEmpresa((object[])pDataIN);
                 
             }
             catch (FaultException ex)
@@ -597,9 +593,8 @@ namespace KNmHISACBD
         {
             try
             {
-                object[] dataIN = (object[])pDataIN;
                 object[] dataOUT;
-                int ii = com.EjecutarSQL((object[])dataIN, out dataOUT, out pStError);
+                int ii = com.EjecutarSQL((object[])pDataIN, out dataOUT, out pStError);
                 pDataOUT = dataOUT;
                 
                 return ii;
@@ -612,9 +607,8 @@ namespace KNmHISACBD
             {
                 InicializaServer();
                     
-                object[] dataIN = (object[])pDataIN;
                 object[] dataOUT;
-                int ii = com.EjecutarSQL((object[])dataIN, out dataOUT, out pStError);
+                int ii = com.EjecutarSQL((object[])pDataIN, out dataOUT, out pStError);
                 pDataOUT = dataOUT;
                 return ii;
 
@@ -622,9 +616,8 @@ namespace KNmHISACBD
             catch (TimeoutException ex)
             {
                 InicializaServer();
-                object[] dataIN = (object[])pDataIN;
                 object[] dataOUT;
-                int ii = com.EjecutarSQL((object[])dataIN, out dataOUT, out pStError);
+                int ii = com.EjecutarSQL((object[])pDataIN, out dataOUT, out pStError);
                 pDataOUT = dataOUT;
                 return ii;
             }
@@ -642,9 +635,8 @@ namespace KNmHISACBD
         {
             try
             {
-                object[] dataIN = (object[])pDataIn;
                 object[] dataOUT;
-                int ii = com.EjecutarSPS((object[])dataIN, out dataOUT, out pStError);
+                int ii = com.EjecutarSPS((object[])pDataIn, out dataOUT, out pStError);
                 pDataOut = dataOUT;
                 return ii;
             }
@@ -674,9 +666,8 @@ namespace KNmHISACBD
         {
             try
             {
-                object[] dataIN = (object[])pDataIn;
                 object[] dataOUT = null;
-                int ii = com.Procesar((object[])dataIN, out dataOUT, out pStError);
+                int ii = com.Procesar((object[])pDataIn, out dataOUT, out pStError);
                 pDataOut = dataOUT;
                 return ii;
             }
@@ -709,9 +700,8 @@ namespace KNmHISACBD
         {
             try
             {
-                object[] dataIN = (object[])pDataIn;
                 object[] dataOUT = null;
-                int ii = com.Progreso((object[])dataIN, out dataOUT, out pStError);
+                int ii = com.Progreso((object[])pDataIn, out dataOUT, out pStError);
                 pDataOut = dataOUT;
                 return ii;
             }
@@ -723,9 +713,8 @@ namespace KNmHISACBD
             {
                 InicializaServer();
 
-                object[] dataIN = (object[])pDataIn;
                 object[] dataOUT = null;
-                int ii = com.Progreso((object[])dataIN, out dataOUT, out pStError);
+                int ii = com.Progreso((object[])pDataIn, out dataOUT, out pStError);
                 pDataOut = dataOUT;
                 return ii;
             }
@@ -733,9 +722,8 @@ namespace KNmHISACBD
             {
                 InicializaServer();
 
-                object[] dataIN = (object[])pDataIn;
                 object[] dataOUT = null;
-                int ii = com.Progreso((object[])dataIN, out dataOUT, out pStError);
+                int ii = com.Progreso((object[])pDataIn, out dataOUT, out pStError);
                 pDataOut = dataOUT;
                 return ii;
             }
