@@ -384,10 +384,10 @@ namespace KNmHISACBD
                 object[] data_out;
                 // The cast needs p_data_in to be an object array. Any other value throws
                 // InvalidCastException, which the last clause turns into a COMException.
-                int ii = com.ProgramLogin((object[])p_data_in, out data_out, out p_txtError);
+                int resultado = com.ProgramLogin((object[])p_data_in, out data_out, out p_txtError);
                 p_data_out = data_out;
                     
-                return ii;
+                return resultado;
             }
             catch (FaultException ex)
             {
@@ -429,9 +429,9 @@ namespace KNmHISACBD
             try
             {
                 object[] dataOUT;
-                int ii = com.Generic(dataIN, out dataOUT);
+                int resultado = com.Generic(dataIN, out dataOUT);
                 pDataOUT = dataOUT;
-                return ii;
+                return resultado;
             }
             catch (FaultException ex)
             {
@@ -594,10 +594,10 @@ namespace KNmHISACBD
             try
             {
                 object[] dataOUT;
-                int ii = com.EjecutarSQL((object[])pDataIN, out dataOUT, out pStError);
+                int resultado = com.EjecutarSQL((object[])pDataIN, out dataOUT, out pStError);
                 pDataOUT = dataOUT;
                 
-                return ii;
+                return resultado;
             }
             catch (FaultException ex)
             {
@@ -608,18 +608,18 @@ namespace KNmHISACBD
                 InicializaServer();
                     
                 object[] dataOUT;
-                int ii = com.EjecutarSQL((object[])pDataIN, out dataOUT, out pStError);
+                int resultado = com.EjecutarSQL((object[])pDataIN, out dataOUT, out pStError);
                 pDataOUT = dataOUT;
-                return ii;
+                return resultado;
 
             }
             catch (TimeoutException ex)
             {
                 InicializaServer();
                 object[] dataOUT;
-                int ii = com.EjecutarSQL((object[])pDataIN, out dataOUT, out pStError);
+                int resultado = com.EjecutarSQL((object[])pDataIN, out dataOUT, out pStError);
                 pDataOUT = dataOUT;
-                return ii;
+                return resultado;
             }
             catch (Exception ex)
             {
@@ -636,9 +636,9 @@ namespace KNmHISACBD
             try
             {
                 object[] dataOUT;
-                int ii = com.EjecutarSPS((object[])pDataIn, out dataOUT, out pStError);
+                int resultado = com.EjecutarSPS((object[])pDataIn, out dataOUT, out pStError);
                 pDataOut = dataOUT;
-                return ii;
+                return resultado;
             }
             catch (FaultException ex)
             {
@@ -667,9 +667,9 @@ namespace KNmHISACBD
             try
             {
                 object[] dataOUT = null;
-                int ii = com.Procesar((object[])pDataIn, out dataOUT, out pStError);
+                int resultado = com.Procesar((object[])pDataIn, out dataOUT, out pStError);
                 pDataOut = dataOUT;
-                return ii;
+                return resultado;
             }
             catch (FaultException ex)
             {
@@ -701,9 +701,9 @@ namespace KNmHISACBD
             try
             {
                 object[] dataOUT = null;
-                int ii = com.Progreso((object[])pDataIn, out dataOUT, out pStError);
+                int resultado = com.Progreso((object[])pDataIn, out dataOUT, out pStError);
                 pDataOut = dataOUT;
-                return ii;
+                return resultado;
             }
             catch (FaultException ex)
             {
@@ -714,18 +714,18 @@ namespace KNmHISACBD
                 InicializaServer();
 
                 object[] dataOUT = null;
-                int ii = com.Progreso((object[])pDataIn, out dataOUT, out pStError);
+                int resultado = com.Progreso((object[])pDataIn, out dataOUT, out pStError);
                 pDataOut = dataOUT;
-                return ii;
+                return resultado;
             }
             catch (TimeoutException ex)
             {
                 InicializaServer();
 
                 object[] dataOUT = null;
-                int ii = com.Progreso((object[])pDataIn, out dataOUT, out pStError);
+                int resultado = com.Progreso((object[])pDataIn, out dataOUT, out pStError);
                 pDataOut = dataOUT;
-                return ii;
+                return resultado;
             }
             catch (Exception ex)
             {
