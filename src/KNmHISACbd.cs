@@ -113,7 +113,7 @@ namespace KNmHISACBD
             }
         }
 
-        #region Implementación de la interfaz IAppServer (de Midas): esta inplementacion es de metodos que estan definidos en la Interfaz de dolphin (Midas)
+        #region Implementación de la interfaz IAppServer (de Midas): esta inplementacion es de metodos que estan definidos en la Interfaz de Delphi (Midas)
 
         /// <summary>
         /// Data-provider update. A null result becomes DBNull.Value so the COM caller gets an empty
