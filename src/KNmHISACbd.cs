@@ -15,7 +15,7 @@ namespace KNmHISACBD
     [ComVisible(true)]
     public interface IKNmHISAC
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string servidor, string puerto);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
@@ -48,8 +48,8 @@ namespace KNmHISACBD
         string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         //Datos de conexion e ingreso guardados para poder reconectar con el appserver
-        string g_valueA;
-        string g_valueB;
+        string g_servidor;
+        string g_puerto;
         object g_data_in;
         object g_data_out;
         string g_Txterror;
@@ -67,7 +67,7 @@ namespace KNmHISACBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             // Only a return of 1 counts as a failed login here. When the replayed login hits a
             // communication failure or a timeout, ProgramLogin returns 0 and so no exception is
             // thrown. The call that follows then reports its own error.
@@ -80,15 +80,15 @@ namespace KNmHISACBD
         /// Each call aborts the channel in com, if any, and replaces it with a new one built from
         /// these two values.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string servidor, string puerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;            
+            g_servidor = servidor;
+            g_puerto = puerto;            
             if (com != null)
             {
                 ((IClientChannel)com).Abort();
             }
-            com = new KactusDiscovery.ServiceWrapper<IKNmHISACWCF>(valueA, valueB).Channel;
+            com = new KactusDiscovery.ServiceWrapper<IKNmHISACWCF>(servidor, puerto).Channel;
         }
         private void OnChannelFaulted(object sender, EventArgs e)
         {
